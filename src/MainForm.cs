@@ -289,4 +289,54 @@ namespace Calbetra
             }
         }
     }
+
+    class MainForm : Form
+    {
+        private DirectInput _dinput;
+        private List<GameControllerObject> _controllers;
+        private System.Windows.Forms.Timer _timer;
+        private ListBox _axisList;
+
+        [STAThread]
+        static void Main()
+        {
+            Application.Run(new MainForm());
+        }
+
+        public MainForm()
+        {
+            Text = "Calbetra";
+            ClientSize = new System.Drawing.Size(600, 400);
+            _dinput = new DirectInput();
+            _controllers = new List<GameControllerObject>();
+            foreach (DeviceInstance device in _dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly))
+            {
+                _controllers.Add(new GameControllerObject(_dinput, device.InstanceGuid, this));
+            }
+
+            _axisList = new ListBox();
+            _axisList.Dock = DockStyle.Fill;
+            Controls.Add(_axisList);
+
+            _timer = new System.Windows.Forms.Timer();
+            _timer.Interval = 100;
+            _timer.Tick += new EventHandler(onTimerTick);
+            _timer.Start();
+        }
+
+        private void onTimerTick(object sender, EventArgs e)
+        {
+            _axisList.BeginUpdate();
+            _axisList.Items.Clear();
+            foreach (GameControllerObject controller in _controllers)
+            {
+                List<int> values = controller.getAxisValues();
+                for (int i = 0; i < values.Count; i++)
+                {
+                    _axisList.Items.Add(controller.guid + " axis " + i + ": " + values[i]);
+                }
+            }
+            _axisList.EndUpdate();
+        }
+    }
 }
