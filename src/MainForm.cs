@@ -111,7 +111,7 @@ namespace Calbetra
 
         public void calibrateAxis(int index)
         {
-            _offsets[index] = -_axisValues[index];
+            _offsets[index] -= _axisValues[index];
         }
 
         public bool checkIfIsInPluggedList(IList<DeviceInstance> list)
@@ -294,8 +294,10 @@ namespace Calbetra
     {
         private DirectInput _dinput;
         private List<GameControllerObject> _controllers;
+        private List<Tuple<GameControllerObject, int>> _rows;
         private System.Windows.Forms.Timer _timer;
         private ListBox _axisList;
+        private Label _statusLabel;
 
         [STAThread]
         static void Main()
@@ -309,34 +311,77 @@ namespace Calbetra
             ClientSize = new System.Drawing.Size(600, 400);
             _dinput = new DirectInput();
             _controllers = new List<GameControllerObject>();
+            _rows = new List<Tuple<GameControllerObject, int>>();
             foreach (DeviceInstance device in _dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly))
             {
-                _controllers.Add(new GameControllerObject(_dinput, device.InstanceGuid, this));
+                GameControllerObject controller = new GameControllerObject(_dinput, device.InstanceGuid, this);
+                controller.addCallback(GameControllerObject.ON_UNPLUGGED, delegate { _statusLabel.Text = controller.guid + " unplugged"; });
+                controller.addCallback(GameControllerObject.ON_PLUGGED_BACK, delegate { _statusLabel.Text = controller.guid + " plugged back"; });
+                _controllers.Add(controller);
             }
 
             _axisList = new ListBox();
             _axisList.Dock = DockStyle.Fill;
             Controls.Add(_axisList);
+            FlowLayoutPanel panel = new FlowLayoutPanel();
+            panel.Dock = DockStyle.Top;
+            panel.AutoSize = true;
+            Controls.Add(panel);
+            Button calibrateButton = new Button();
+            calibrateButton.Text = "Calibrate";
+            calibrateButton.Click += new EventHandler(onCalibrateClick);
+            panel.Controls.Add(calibrateButton);
+            _statusLabel = new Label();
+            _statusLabel.AutoSize = true;
+            panel.Controls.Add(_statusLabel);
 
             _timer = new System.Windows.Forms.Timer();
             _timer.Interval = 100;
             _timer.Tick += new EventHandler(onTimerTick);
             _timer.Start();
+            FormClosed += new FormClosedEventHandler(onFormClosed);
         }
 
         private void onTimerTick(object sender, EventArgs e)
         {
+            IList<DeviceInstance> attached = _dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly);
+            int selected = _axisList.SelectedIndex;
             _axisList.BeginUpdate();
             _axisList.Items.Clear();
+            _rows.Clear();
             foreach (GameControllerObject controller in _controllers)
             {
+                controller.checkIfIsInPluggedList(attached);
                 List<int> values = controller.getAxisValues();
                 for (int i = 0; i < values.Count; i++)
                 {
-                    _axisList.Items.Add(controller.guid + " axis " + i + ": " + values[i]);
+                    _rows.Add(Tuple.Create(controller, i));
+                    _axisList.Items.Add(controller.guid + " axis " + i + ": " + (controller.isPlugged ? values[i].ToString() : "unplugged"));
                 }
             }
+            if (selected < _axisList.Items.Count)
+            {
+                _axisList.SelectedIndex = selected;
+            }
             _axisList.EndUpdate();
+        }
+
+        private void onCalibrateClick(object sender, EventArgs e)
+        {
+            if (_axisList.SelectedIndex != -1)
+            {
+                Tuple<GameControllerObject, int> row = _rows[_axisList.SelectedIndex];
+                row.Item1.calibrateAxis(row.Item2);
+            }
+        }
+
+        private void onFormClosed(object sender, FormClosedEventArgs e)
+        {
+            _timer.Stop();
+            foreach (GameControllerObject controller in _controllers)
+            {
+                controller.release();
+            }
         }
     }
 }

@@ -42,5 +42,39 @@ namespace Calbetra.Tests
             Assert.Equal(1000, first[3]);
             Assert.Equal(new int[] { 1000, -1000 }, list[1].getAxisValues());
         }
+
+        [Fact]
+        public void calibratingAgainAtANewRestReadsZero()
+        {
+            attach(FIRST + " X=39321");
+            GameControllerObject controller = controllers()[0];
+            Assert.Equal(200, controller.getAxisValues()[0]);
+            controller.calibrateAxis(0);
+            Assert.Equal(0, controller.getAxisValues()[0]);
+
+            attach(FIRST + " X=52428");
+            Assert.Equal(400, controller.getAxisValues()[0]);
+            controller.calibrateAxis(0);
+            Assert.Equal(0, controller.getAxisValues()[0]);
+        }
+
+        [Fact]
+        public void unpluggingAndPluggingBackDispatchOnceEach()
+        {
+            attach(FIRST + " X=32767");
+            GameControllerObject controller = controllers()[0];
+            List<string> dispatched = new List<string>();
+            controller.addCallback(GameControllerObject.ON_UNPLUGGED, delegate { dispatched.Add("unplugged"); });
+            controller.addCallback(GameControllerObject.ON_PLUGGED_BACK, delegate { dispatched.Add("plugged back"); });
+
+            attach(SECOND + " X=32767");
+            Assert.False(controller.checkIfIsInPluggedList(_dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly)));
+            Assert.False(controller.checkIfIsInPluggedList(_dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly)));
+            Assert.False(controller.isPlugged);
+            attach(SECOND + " X=32767", FIRST + " X=32767");
+            Assert.True(controller.checkIfIsInPluggedList(_dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly)));
+            Assert.True(controller.isPlugged);
+            Assert.Equal(new string[] { "unplugged", "plugged back" }, dispatched);
+        }
     }
 }
