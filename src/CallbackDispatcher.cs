@@ -10,21 +10,16 @@ namespace Calbetra.Callbacks
         public void addCallback(string id, Action callback)
         {
             if (!_callbacks.ContainsKey(id))
-            {
                 _callbacks[id] = new List<Action>();
-            }
             _callbacks[id].Add(callback);
         }
 
         protected void dispatchCallback(string id)
         {
-            if (_callbacks.ContainsKey(id))
-            {
-                foreach (Action callback in _callbacks[id])
-                {
+            List<Action> callbacks;
+            if (_callbacks.TryGetValue(id, out callbacks))
+                foreach (Action callback in callbacks)
                     callback();
-                }
-            }
         }
     }
 }

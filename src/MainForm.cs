@@ -158,7 +158,7 @@ namespace Calbetra
     class ControlDetector
     {
         private List<GameControllerObject> _controllers_to_monitor;
-        private System.Windows.Threading.DispatcherTimer timer;
+        private System.Windows.Forms.Timer timer;
         private List<int[]> _minValues, _maxValues;
         public int max_difference_value_index;
         public int multiplier;
@@ -177,9 +177,10 @@ namespace Calbetra
                 _maxValues.Add(new int[6]);
             }
 
-            timer = new System.Windows.Threading.DispatcherTimer();
-            timer.Interval = new TimeSpan(0, 0, 0, 0, 33);
+            timer = new System.Windows.Forms.Timer();
+            timer.Interval = 33;
             timer.Tick += new EventHandler(onTimerTick);
+            reset();
         }
 
 
@@ -295,9 +296,10 @@ namespace Calbetra
         private DirectInput _dinput;
         private List<GameControllerObject> _controllers;
         private List<Tuple<GameControllerObject, int>> _rows;
+        private ControlDetector _detector;
         private System.Windows.Forms.Timer _timer;
         private ListBox _axisList;
-        private Label _statusLabel;
+        private Label _statusLabel, _resultLabel;
 
         [STAThread]
         static void Main()
@@ -319,27 +321,33 @@ namespace Calbetra
                 controller.addCallback(GameControllerObject.ON_PLUGGED_BACK, delegate { _statusLabel.Text = controller.guid + " plugged back"; });
                 _controllers.Add(controller);
             }
+            _detector = new ControlDetector(_controllers);
 
-            _axisList = new ListBox();
-            _axisList.Dock = DockStyle.Fill;
+            _axisList = new ListBox { Dock = DockStyle.Fill };
             Controls.Add(_axisList);
-            FlowLayoutPanel panel = new FlowLayoutPanel();
-            panel.Dock = DockStyle.Top;
-            panel.AutoSize = true;
+            FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             Controls.Add(panel);
-            Button calibrateButton = new Button();
-            calibrateButton.Text = "Calibrate";
-            calibrateButton.Click += new EventHandler(onCalibrateClick);
-            panel.Controls.Add(calibrateButton);
-            _statusLabel = new Label();
-            _statusLabel.AutoSize = true;
-            panel.Controls.Add(_statusLabel);
+            addButton(panel, "Calibrate", new EventHandler(onCalibrateClick));
+            addButton(panel, "Detect", delegate { _detector.startMonitoring(); });
+            addButton(panel, "Finish", new EventHandler(onFinishClick));
+            addButton(panel, "Cancel", delegate { _detector.cancel(); });
+            _statusLabel = new Label { AutoSize = true };
+            _resultLabel = new Label { AutoSize = true };
+            panel.Controls.AddRange(new Control[] { _statusLabel, _resultLabel });
 
             _timer = new System.Windows.Forms.Timer();
             _timer.Interval = 100;
             _timer.Tick += new EventHandler(onTimerTick);
             _timer.Start();
             FormClosed += new FormClosedEventHandler(onFormClosed);
+        }
+
+        private void addButton(Control panel, string text, EventHandler onClick)
+        {
+            Button button = new Button();
+            button.Text = text;
+            button.Click += onClick;
+            panel.Controls.Add(button);
         }
 
         private void onTimerTick(object sender, EventArgs e)
@@ -360,9 +368,7 @@ namespace Calbetra
                 }
             }
             if (selected < _axisList.Items.Count)
-            {
                 _axisList.SelectedIndex = selected;
-            }
             _axisList.EndUpdate();
         }
 
@@ -375,9 +381,18 @@ namespace Calbetra
             }
         }
 
+        private void onFinishClick(object sender, EventArgs e)
+        {
+            if (_detector.finishAnalyseMonitoring())
+                _resultLabel.Text = "axis " + _detector.max_difference_value_index + " of " + _detector.max_difference_device.guid + ", multiplier " + _detector.multiplier + ", zero " + _detector.zero_value;
+            else
+                _resultLabel.Text = "no control moved";
+        }
+
         private void onFormClosed(object sender, FormClosedEventArgs e)
         {
             _timer.Stop();
+            _detector.close();
             foreach (GameControllerObject controller in _controllers)
             {
                 controller.release();

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using SlimDX.DirectInput;
 using Xunit;
 
@@ -10,6 +13,7 @@ namespace Calbetra.Tests
     {
         private const string FIRST = "4a1c8f7e-0000-4000-8000-000000000001";
         private const string SECOND = "4a1c8f7e-0000-4000-8000-000000000002";
+        private const string REST = " X=32767 Y=32767";
 
         private DirectInput _dinput = new DirectInput();
 
@@ -20,10 +24,26 @@ namespace Calbetra.Tests
             Environment.SetEnvironmentVariable("SLIMDX_JOYSTICKS", path);
         }
 
+        private static void moveSecondY(int raw)
+        {
+            attach(FIRST + REST, SECOND + " X=32767 Y=" + raw);
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 300)
+            {
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+        }
+
+        private IList<DeviceInstance> attached()
+        {
+            return _dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly);
+        }
+
         private List<GameControllerObject> controllers()
         {
             List<GameControllerObject> controllers = new List<GameControllerObject>();
-            foreach (DeviceInstance device in _dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly))
+            foreach (DeviceInstance device in attached())
             {
                 controllers.Add(new GameControllerObject(_dinput, device.InstanceGuid, null));
             }
@@ -61,20 +81,56 @@ namespace Calbetra.Tests
         [Fact]
         public void unpluggingAndPluggingBackDispatchOnceEach()
         {
-            attach(FIRST + " X=32767");
+            attach(FIRST + REST);
             GameControllerObject controller = controllers()[0];
             List<string> dispatched = new List<string>();
             controller.addCallback(GameControllerObject.ON_UNPLUGGED, delegate { dispatched.Add("unplugged"); });
             controller.addCallback(GameControllerObject.ON_PLUGGED_BACK, delegate { dispatched.Add("plugged back"); });
 
-            attach(SECOND + " X=32767");
-            Assert.False(controller.checkIfIsInPluggedList(_dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly)));
-            Assert.False(controller.checkIfIsInPluggedList(_dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly)));
+            attach(SECOND + REST);
+            Assert.False(controller.checkIfIsInPluggedList(attached()));
+            Assert.False(controller.checkIfIsInPluggedList(attached()));
             Assert.False(controller.isPlugged);
-            attach(SECOND + " X=32767", FIRST + " X=32767");
-            Assert.True(controller.checkIfIsInPluggedList(_dinput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly)));
+            attach(SECOND + REST, FIRST + REST);
+            Assert.True(controller.checkIfIsInPluggedList(attached()));
             Assert.True(controller.isPlugged);
             Assert.Equal(new string[] { "unplugged", "plugged back" }, dispatched);
+        }
+
+        [Fact]
+        public void detectorFindsTheMovedAxisItsFirstEndAndItsRest()
+        {
+            attach(FIRST + REST, SECOND + REST);
+            List<GameControllerObject> list = controllers();
+            ControlDetector detector = new ControlDetector(list);
+            detector.startMonitoring();
+            moveSecondY(0);
+            moveSecondY(65535);
+            moveSecondY(39321);
+
+            Assert.True(detector.finishAnalyseMonitoring());
+            Assert.Equal(1, detector.max_difference_value_index);
+            Assert.Same(list[1], detector.max_difference_device);
+            Assert.Equal(1, detector.multiplier);
+            Assert.Equal(200, detector.zero_value);
+        }
+
+        [Fact]
+        public void detectorFindsNothingUnmovedOrCancelled()
+        {
+            attach(FIRST + REST, SECOND + REST);
+            ControlDetector detector = new ControlDetector(controllers());
+            detector.startMonitoring();
+            moveSecondY(32767);
+            Assert.False(detector.finishAnalyseMonitoring());
+
+            detector.startMonitoring();
+            moveSecondY(0);
+            moveSecondY(65535);
+            detector.cancel();
+            moveSecondY(0);
+            moveSecondY(65535);
+            Assert.False(detector.finishAnalyseMonitoring());
         }
     }
 }

@@ -1,8 +1,5 @@
-// Stand-in for SlimDX's DirectInput (a Windows-only device API), not the real library.
-// The attached game controllers are the lines of the text file named by the environment
-// variable SLIMDX_JOYSTICKS (none when unset or missing), read anew by each GetDevices,
-// Acquire and Poll: "<instance guid> Name=raw Name=raw ...", names out of X, Y, Z,
-// RotationX, RotationY, RotationZ and Slider, raw 0..65535 scaled to the object's range.
+// Stand-in for SlimDX's DirectInput (Windows only), not the real library: the attached controllers
+// are the lines "<instance guid> Name=raw ..." of the file named by SLIMDX_JOYSTICKS (see README.md).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,14 +8,7 @@ namespace SlimDX
 {
     public struct Result
     {
-        private bool _isSuccess;
-
-        public Result(bool isSuccess)
-        {
-            _isSuccess = isSuccess;
-        }
-
-        public bool IsSuccess { get { return _isSuccess; } }
+        public bool IsSuccess { get; internal set; }
     }
 }
 
@@ -50,25 +40,15 @@ namespace SlimDX.DirectInput
 
     public class DeviceObjectInstance
     {
-        internal int Kind, Min = 0, Max = 65535;
+        internal int Kind, Min, Max = 65535;
 
         public ObjectDeviceType ObjectType { get; internal set; }
         public Guid ObjectTypeGuid { get { return ObjectGuid.All[Kind]; } }
-    }
-
-    public class ObjectProperties
-    {
-        private DeviceObjectInstance _object;
-
-        internal ObjectProperties(DeviceObjectInstance objinst)
-        {
-            _object = objinst;
-        }
 
         public void SetRange(int min, int max)
         {
-            _object.Min = min;
-            _object.Max = max;
+            Min = min;
+            Max = max;
         }
     }
 
@@ -102,9 +82,7 @@ namespace SlimDX.DirectInput
                 {
                     string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     if (words.Length > 0)
-                    {
                         lines.Add(words);
-                    }
                 }
             }
             return lines;
@@ -115,9 +93,7 @@ namespace SlimDX.DirectInput
             List<DeviceInstance> devices = new List<DeviceInstance>();
             foreach (string[] words in ReadLines())
             {
-                DeviceInstance device = new DeviceInstance();
-                device.InstanceGuid = new Guid(words[0]);
-                devices.Add(device);
+                devices.Add(new DeviceInstance { InstanceGuid = new Guid(words[0]) });
             }
             return devices;
         }
@@ -147,30 +123,26 @@ namespace SlimDX.DirectInput
             foreach (string[] words in DirectInput.ReadLines())
             {
                 if (new Guid(words[0]) == _guid)
-                {
                     return words;
-                }
             }
             return null;
         }
 
         public Result Acquire()
         {
-            return new Result(Find() != null);
+            return new Result { IsSuccess = Find() != null };
         }
 
         public Result Unacquire()
         {
-            return new Result(true);
+            return new Result { IsSuccess = true };
         }
 
         public Result Poll()
         {
             string[] words = Find();
             if (words == null)
-            {
-                return new Result(false);
-            }
+                return new Result();
 
             _state = new JoystickState();
             for (int i = 0; i < _objects.Count && i + 1 < words.Length; i++)
@@ -179,15 +151,11 @@ namespace SlimDX.DirectInput
                 long raw = long.Parse(words[i + 1].Split('=')[1]);
                 int value = objinst.Min + (int)((objinst.Max - objinst.Min) * raw / 65535);
                 if (objinst.Kind == 6)
-                {
                     _state.Sliders.Add(value);
-                }
                 else
-                {
                     _state.Axes[objinst.Kind] = value;
-                }
             }
-            return new Result(true);
+            return new Result { IsSuccess = true };
         }
 
         public IList<DeviceObjectInstance> GetObjects()
@@ -195,9 +163,9 @@ namespace SlimDX.DirectInput
             return _objects;
         }
 
-        public ObjectProperties GetObjectPropertiesById(int id)
+        public DeviceObjectInstance GetObjectPropertiesById(int id)
         {
-            return new ObjectProperties(_objects.Find(delegate(DeviceObjectInstance objinst) { return (int)objinst.ObjectType == id; }));
+            return _objects.Find(delegate(DeviceObjectInstance objinst) { return (int)objinst.ObjectType == id; });
         }
 
         public JoystickState GetCurrentState()
