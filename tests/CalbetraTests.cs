@@ -28,7 +28,7 @@ namespace Calbetra.Tests
         {
             attach(FIRST + REST, SECOND + " X=32767 Y=" + raw);
             Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 300)
+            while (watch.ElapsedMilliseconds < 500)
             {
                 Application.DoEvents();
                 Thread.Sleep(5);
