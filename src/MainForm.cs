@@ -41,6 +41,8 @@ namespace Calbetra
             _offsets.Add(0);
             _offsets.Add(0);
             _offsets.Add(0);
+            _offsets.Add(0);
+            _offsets.Add(0);
 
 
             _isPlugged = true;
@@ -96,7 +98,7 @@ namespace Calbetra
                         int[] sliders = state.GetSliders();
                         for (int i = 0; i < sliders.Length; i++)
                         {
-                            _axisValues.Add(sliders[i]);
+                            _axisValues.Add(sliders[i] + _offsets[_axisValues.Count]);
                         }
                     }
                 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -27,8 +26,7 @@ namespace Calbetra.Tests
         private static void moveSecondY(int raw)
         {
             attach(FIRST + REST, SECOND + " X=32767 Y=" + raw);
-            Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 500)
+            for (int i = 0; i < 100; i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(5);
@@ -66,11 +64,12 @@ namespace Calbetra.Tests
         [Fact]
         public void calibratingAgainAtANewRestReadsZero()
         {
-            attach(FIRST + " X=39321");
+            attach(FIRST + " X=39321 Slider=39321");
             GameControllerObject controller = controllers()[0];
             Assert.Equal(200, controller.getAxisValues()[0]);
             controller.calibrateAxis(0);
-            Assert.Equal(0, controller.getAxisValues()[0]);
+            controller.calibrateAxis(1);
+            Assert.Equal(new int[] { 0, 0 }, controller.getAxisValues());
 
             attach(FIRST + " X=52428");
             Assert.Equal(400, controller.getAxisValues()[0]);
