@@ -18,7 +18,7 @@ namespace SlimDX.DirectInput
 
     public enum DeviceEnumerationFlags { AttachedOnly }
 
-    public enum ObjectDeviceType { AbsoluteAxis = 2 }
+    public enum ObjectDeviceType { AbsoluteAxis = 2, Axis = 3 }
 
     public static class ObjectGuid
     {
@@ -133,9 +133,8 @@ namespace SlimDX.DirectInput
             return new Result { IsSuccess = Find() != null };
         }
 
-        public Result Unacquire()
+        public void Unacquire()
         {
-            return new Result { IsSuccess = true };
         }
 
         public Result Poll()
