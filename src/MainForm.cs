@@ -26,7 +26,7 @@ namespace Calbetra
 
             foreach (SlimDX.DirectInput.DeviceObjectInstance objinst in _joystick.GetObjects())
             {
-                if (((int)objinst.ObjectType & 3) != 0)
+                if ((objinst.ObjectType & ObjectDeviceType.Axis) != 0)
                 {
                     _joystick.GetObjectPropertiesById((int)objinst.ObjectType).SetRange(-1000, 1000);
                 }
